@@ -147,6 +147,11 @@ namespace XeroOAuth
                 return;
             }
 
+            if (_configSettings == null)
+            {
+                MessageBox.Show("Could not load/find Application Config values from JSON file!", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             UpdateConfigFile();
             await Authorize();
@@ -155,6 +160,7 @@ namespace XeroOAuth
 
         private async Task Authorize()
         {
+            _xeroAccessTokenReponse = null;
             _xconfig = new XeroConfiguration
             {
                 ClientId = _configSettings.ClientId,
@@ -198,12 +204,14 @@ namespace XeroOAuth
             tokenRequest.Accept = "Accept=text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
             var bytes = Encoding.ASCII.GetBytes(payload);
             tokenRequest.ContentLength = bytes.Length;
-            var stream = tokenRequest.GetRequestStream();
-            await stream.WriteAsync(bytes, 0, bytes.Length);
-            stream.Close();
 
             try
             {
+                using (var stream = tokenRequest.GetRequestStream())
+                {
+                    await stream.WriteAsync(bytes, 0, bytes.Length);
+                }
+
                 var tokenResponse = await tokenRequest.GetResponseAsync();
                 using (var reader = new StreamReader(tokenResponse.GetResponseStream()))
                 {
@@ -244,20 +252,25 @@ namespace XeroOAuth
 
         private async Task AuthTMSAndUpdate()
         {
-            var authToken = await GetAuthTokenFromApi();
-
-            _webApiClientManager.RequestHeaders.Clear();
-            _webApiClientManager.BearerAuthToken = new Abp.NameValue("Bearer", authToken);
-            _webApiClientManager.BaseUrl = _configSettings.TmsBaseUrl;
-            string url = "api/services/app/Tenant/UpdateTenantXeroSettings";
-
-            var XeroSettingsRequestModel = new
-            {
-                XeroOAuthToken = _xeroAccessTokenReponse.Access_token,
-                XeroOAuthRefershToken = _xeroAccessTokenReponse.Refresh_token,
-                TimeXeroOAuthTokenWillExpire = _xeroAccessTokenReponse.ExpiresAtUtc,               
-            };
             try { 
+                var authToken = await GetAuthTokenFromApi();
+                if (authToken == null)
+                {
+                    MessageBox.Show("Could not sign in to TMS", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
+
+                _webApiClientManager.RequestHeaders.Clear();
+                _webApiClientManager.BearerAuthToken = new Abp.NameValue("Bearer", authToken);
+                _webApiClientManager.BaseUrl = _configSettings.TmsBaseUrl;
+                string url = "api/services/app/Tenant/UpdateTenantXeroSettings";
+
+                var XeroSettingsRequestModel = new
+                {
+                    XeroOAuthToken = _xeroAccessTokenReponse.Access_token,
+                    XeroOAuthRefershToken = _xeroAccessTokenReponse.Refresh_token,
+                    TimeXeroOAuthTokenWillExpire = _xeroAccessTokenReponse.ExpiresAtUtc,               
+                };
                 await _webApiClientManager.SendPostAsync<AjaxResponse>(url, XeroSettingsRequestModel);
             }
             catch (Exception wx)
