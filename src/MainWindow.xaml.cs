@@ -101,11 +101,11 @@ namespace XeroOAuth
 
             var uri = new Uri(e.Uri);
             var query = System.Web.HttpUtility.ParseQueryString(uri.Query);
-            var _queryCode = query.Get("code");
+            var queryCode = query.Get("code");
 
             if (_xeroAccessTokenReponse == null)
             {
-                _xeroAccessTokenReponse = await PerformCodeExchange(_xconfig, _queryCode);
+                _xeroAccessTokenReponse = await PerformCodeExchange(_xconfig, queryCode);
                 if (_xeroAccessTokenReponse == null)
                 {
                     return;
@@ -187,8 +187,7 @@ namespace XeroOAuth
         public static string EncodeTo64(string toEncode)
         {
             var toEncodeAsBytes = ASCIIEncoding.ASCII.GetBytes(toEncode);
-            var returnValue = Convert.ToBase64String(toEncodeAsBytes);
-            return returnValue;
+            return Convert.ToBase64String(toEncodeAsBytes);
         }
 
         public async Task<XeroAccessTokenReponse> PerformCodeExchange(XeroConfiguration xconfig, string code)
